@@ -303,9 +303,10 @@ namespace ViscosityTokenHelper
                 using (var parent = System.Diagnostics.Process.GetProcessById(parentPid))
                 {
                     // The start time is compared as well so that a reused PID belonging to another
-                    // process is not taken as the parent. It must equal the UTC ticks the parent
-                    // passed.
-                    return parent.StartTime.ToUniversalTime().Ticks == parentStartTime;
+                    // process is not taken as the parent. Each read of a start time on Linux
+                    // differs by about a millisecond, so one within a second of the UTC ticks the
+                    // parent passed counts as the same process.
+                    return Math.Abs(parent.StartTime.ToUniversalTime().Ticks - parentStartTime) < TimeSpan.TicksPerSecond;
                 }
             }
             catch (Exception)
