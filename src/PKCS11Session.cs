@@ -198,7 +198,7 @@ namespace ViscosityTokenHelper
                 {
                     byte[] rawCert;
                     if (!this.GetCertificate(out rawCert)) return false; // shouldn't happen, no cert, no sig
-                    var cert = new X509Certificate2(rawCert);
+                    using var cert = new X509Certificate2(rawCert);
                     PublicKey publicKey = cert.PublicKey;
                     var CK_mechtype = CKM.CKM_RSA_PKCS;
                     IMechanismParams pmp = null;
