@@ -134,11 +134,11 @@ namespace ViscosityTokenHelper
         /// and owned by the returned session. Returns null when nothing matches. Per-provider
         /// failures are appended to logs and do not stop the search.
         /// </summary>
-        internal static PKCS11Session FindPKCS11Session(List<TokenProviderInfo> providers, string certPath, PasswordCallbackDelegate passwordCallback, int pinCacheSeconds, List<string> logs)
+        internal static PKCS11Session FindPKCS11Session(List<TokenProviderInfo> providers, string pkcs11Id, PasswordCallbackDelegate passwordCallback, int pinCacheSeconds, List<string> logs)
         {
             // Throws for a malformed ID before any library is loaded, so the caller gets an error
             // instead of a null "not found".
-            PKCS11CertificateId certPKI = ParsePkcs11CertificateId(certPath);
+            PKCS11CertificateId certificateId = ParsePkcs11CertificateId(pkcs11Id);
             Pkcs11InteropFactories interopFactories = new Pkcs11InteropFactories();
 
             foreach (TokenProviderInfo info in providers)
@@ -157,31 +157,30 @@ namespace ViscosityTokenHelper
                     {
                         // This continue still runs the finally block, so the unmatched library is
                         // disposed.
-                        if (!certPKI.MatchesLibrary(pkcs11Library.GetInfo()))
+                        if (!certificateId.MatchesLibrary(pkcs11Library.GetInfo()))
                             continue;
 
                         foreach (ISlot slot in pkcs11Library.GetSlotList(SlotsType.WithTokenPresent))
                         {
-                            if (!certPKI.MatchesSlot(slot.GetSlotInfo()))
+                            if (!certificateId.MatchesSlot(slot.GetSlotInfo()))
                                 continue;
 
                             ITokenInfo tokenInfo = slot.GetTokenInfo();
 
-                            if (!certPKI.MatchesToken(tokenInfo))
+                            if (!certificateId.MatchesToken(tokenInfo))
                                 continue;
 
                             // Open RO session
                             ISession session = slot.OpenSession(SessionType.ReadOnly);
-                            // The name means "certificate found". No login happens here, because
-                            // PIN entry is left to PKCS11Session.
-                            bool loggedIn = false;
+                            // No login happens here, because PIN entry is left to PKCS11Session.
+                            bool certificateFound = false;
                             List<IObjectAttribute> ckaId = null;
 
                             List<IObjectAttribute> searchTemplate = new List<IObjectAttribute>()
                             {
                                 session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE)
                             };
-                            List<CKA> attributeTypes = certPKI.GetCertificateAttributeTypes();
+                            List<CKA> attributeTypes = certificateId.GetCertificateAttributeTypes();
 
                             foreach (IObjectHandle foundCert in session.FindAllObjects(searchTemplate))
                             {
@@ -192,13 +191,13 @@ namespace ViscosityTokenHelper
                                     // as fatal.
                                     List<IObjectAttribute> attributes = session.GetAttributeValue(foundCert, attributeTypes);
 
-                                    if (certPKI.MatchesCertificateObject(attributes))
+                                    if (certificateId.MatchesCertificateObject(attributes))
                                     {
                                         ckaId = new List<IObjectAttribute>()
                                         {
                                             GetObjectAttribute(attributes, CKA.CKA_ID)
                                         };
-                                        loggedIn = true;
+                                        certificateFound = true;
                                         break;
                                     }
                                 }
@@ -208,12 +207,12 @@ namespace ViscosityTokenHelper
                                 }
                             }
 
-                            if (!loggedIn)
+                            if (!certificateFound)
                                 // Close the session
                                 session.CloseSession();
                             else
                             {
-                                PKCS11Session pkcs11 = new PKCS11Session(pkcs11Library, info.Path.Trim(new char[] { '"' }), slot, session, ckaId, certPath, passwordCallback, info.CertPrivate, info.ProtectedAuth, pinCacheSeconds, certPKI.ObjectLabel);
+                                PKCS11Session pkcs11 = new PKCS11Session(pkcs11Library, info.Path.Trim(new char[] { '"' }), slot, session, ckaId, pkcs11Id, passwordCallback, info.CertPrivate, info.ProtectedAuth, pinCacheSeconds, certificateId.ObjectLabel);
                                 // Ownership of the library passes to the session, so the finally
                                 // block must not dispose it.
                                 doDispose = false;

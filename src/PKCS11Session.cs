@@ -19,17 +19,17 @@ namespace ViscosityTokenHelper
         private readonly bool privateCert;
         private readonly bool protectedAuth;
         private List<IObjectAttribute> CKA_ID;
-        private readonly string pkiId;
+        private readonly string ckaIdHex;
         private readonly string certificateObjectLabel;
         private readonly int pinCacheSeconds;
-        private readonly string certPath;
+        private readonly string pkcs11Id;
         internal readonly string ProviderPath;
         internal HelperPkcs11.PasswordCallbackDelegate PasswordCallback { get; set; }
 
         #region constructor+destructor
 
         internal PKCS11Session(IPkcs11Library provider, string providerPath, ISlot slot, ISession session,
-            List<IObjectAttribute> CKA_ID, string certPath, HelperPkcs11.PasswordCallbackDelegate passwordCallback,
+            List<IObjectAttribute> CKA_ID, string pkcs11Id, HelperPkcs11.PasswordCallbackDelegate passwordCallback,
             bool privateCert = false, bool protectedAuth = false, int pinCacheExpirySeconds = 0,
             string certificateObjectLabel = null)
         {
@@ -43,9 +43,9 @@ namespace ViscosityTokenHelper
             byte[] v = CKA_ID[0].GetValueAsByteArray();
             // The id is kept as uppercase hex without dashes, so ids read later are compared in
             // the same form.
-            this.pkiId = BitConverter.ToString(v).Replace("-", string.Empty);
+            this.ckaIdHex = BitConverter.ToString(v).Replace("-", string.Empty);
             this.certificateObjectLabel = certificateObjectLabel;
-            this.certPath = certPath;
+            this.pkcs11Id = pkcs11Id;
             this.PasswordCallback = passwordCallback;
             this.privateCert = privateCert;
             this.protectedAuth = protectedAuth;
@@ -115,7 +115,7 @@ namespace ViscosityTokenHelper
                     List<IObjectAttribute> attrs = session.GetAttributeValue(objHandle, cert_attrs_ids);
                     // The first certificate whose id and optional label both match wins. Objects
                     // whose attributes fail to read are skipped silently.
-                    if (BitConverter.ToString(attrs[0].GetValueAsByteArray()).Replace("-", string.Empty) == this.pkiId
+                    if (BitConverter.ToString(attrs[0].GetValueAsByteArray()).Replace("-", string.Empty) == this.ckaIdHex
                         && this.CertificateObjectLabelMatches(attrs))
                     {
                         cert = attrs[1].GetValueAsByteArray();
@@ -193,15 +193,15 @@ namespace ViscosityTokenHelper
             try
             {
                 List<IObjectAttribute> pkattrs = session.GetAttributeValue(privKeyHandle, new List<CKA> { CKA.CKA_ID });
-                string keypkiId = BitConverter.ToString(pkattrs[0].GetValueAsByteArray()).Replace("-", string.Empty);
-                if (keypkiId == this.pkiId)
+                string keyCkaIdHex = BitConverter.ToString(pkattrs[0].GetValueAsByteArray()).Replace("-", string.Empty);
+                if (keyCkaIdHex == this.ckaIdHex)
                 {
                     byte[] rawCert;
                     if (!this.GetCertificate(out rawCert)) return false; // shouldn't happen, no cert, no sig
                     using var cert = new X509Certificate2(rawCert);
                     PublicKey publicKey = cert.PublicKey;
                     var CK_mechtype = CKM.CKM_RSA_PKCS;
-                    IMechanismParams pmp = null;
+                    IMechanismParams mechanismParams = null;
                     // The key type is taken from the certificate's public key OID rather than from
                     // the private key object.
                     if (publicKey.Oid.Value == "1.2.840.10045.2.1") CK_mechtype = CKM.CKM_ECDSA;
@@ -223,36 +223,36 @@ namespace ViscosityTokenHelper
                                 // Maximum PSS salt per RFC 4055: emLen - hLen - 2, where emLen =
                                 // ceil((modBits-1)/8). For a 2048-bit key and a 32-byte SHA-256
                                 // digest: (2047+7)/8 = 256, so 256 - 32 - 2 = 222.
-                                int mysaltlen = ((modbits - 1 + 7) / 8) - htlen - 2;
+                                int maxsaltlen = ((modbits - 1 + 7) / 8) - htlen - 2;
                                 // A result of zero or less keeps the digest-length default, so a
                                 // tiny modulus never yields a negative salt.
-                                if (mysaltlen > 0) cksaltlen = mysaltlen;
+                                if (maxsaltlen > 0) cksaltlen = maxsaltlen;
                             }
                             // The salt length is cast to ulong, so a negative value here would
                             // wrap around.
-                            pmp = CreatePssParams(slot.Factories.MechanismParamsFactory, bcrypt_hashalg, cksaltlen);
+                            mechanismParams = CreatePssParams(slot.Factories.MechanismParamsFactory, bcrypt_hashalg, cksaltlen);
                         }
                         else CK_mechtype = CKM.CKM_RSA_PKCS;
                     }
                     else if (publicKey.Oid.Value == "1.2.840.10040.4.1") CK_mechtype = CKM.CKM_DSA;
                     else throw new Pkcs11Exception("Viscosity_Sign", CKR.CKR_MECHANISM_INVALID);
-                    ITokenInfo slotInfo = slot.GetTokenInfo();
+                    ITokenInfo tokenInfo = slot.GetTokenInfo();
                     var always_auth = GetCkaAlwaysAuthenticate(privKeyHandle);
-                    IMechanism CK_MECHANISM_ptr = pmp == null
+                    IMechanism mechanism = mechanismParams == null
                         ? session.Factories.MechanismFactory.Create(CK_mechtype)
-                        : session.Factories.MechanismFactory.Create(CK_mechtype, pmp);
+                        : session.Factories.MechanismFactory.Create(CK_mechtype, mechanismParams);
                     byte[] data_signed;
                     // For keys needing a login per operation, protected-auth tokens get a null PIN
                     // so the reader's own PIN pad is used. Otherwise the user is prompted.
-                    if (always_auth && slotInfo.TokenFlags.LoginRequired && this.protectedAuth)
+                    if (always_auth && tokenInfo.TokenFlags.LoginRequired && this.protectedAuth)
                     {
                         byte[] pin = null;
-                        data_signed = session.Sign(CK_MECHANISM_ptr, privKeyHandle, pin, data);
+                        data_signed = session.Sign(mechanism, privKeyHandle, pin, data);
                     }
-                    else if (always_auth && slotInfo.TokenFlags.LoginRequired)
-                        data_signed = SignWithInteractivePassword(CK_MECHANISM_ptr, privKeyHandle, data, this.PasswordCallback, true);
+                    else if (always_auth && tokenInfo.TokenFlags.LoginRequired)
+                        data_signed = SignWithInteractivePassword(mechanism, privKeyHandle, data, this.PasswordCallback, true);
                     else
-                        data_signed = session.Sign(CK_MECHANISM_ptr, privKeyHandle, data);
+                        data_signed = session.Sign(mechanism, privKeyHandle, data);
 
                     // A null signature, from a cancelled prompt, returns false without an
                     // exception.
