@@ -144,20 +144,19 @@ namespace ViscosityTokenHelper
         /// </summary>
         private static ICkRsaPkcsPssParams CreatePssParams(Net.Pkcs11Interop.HighLevelAPI.Factories.IMechanismParamsFactory mechanismParamsFactory, string bcrypt_hashalg, int saltlen)
         {
-            // The first argument is the CKM hash mechanism and the second is the matching MGF1
-            // generator for the same hash. The names must be lowercase.
+            // The names must be lowercase.
             switch (bcrypt_hashalg)
             {
                 case "sha1":
-                    return mechanismParamsFactory.CreateCkRsaPkcsPssParams(0x00000220UL, 0x00000001UL, (ulong)saltlen);
+                    return mechanismParamsFactory.CreateCkRsaPkcsPssParams((ulong)CKM.CKM_SHA_1, (ulong)CKG.CKG_MGF1_SHA1, (ulong)saltlen);
                 case "sha224":
-                    return mechanismParamsFactory.CreateCkRsaPkcsPssParams(0x00000255UL, 0x00000005UL, (ulong)saltlen);
+                    return mechanismParamsFactory.CreateCkRsaPkcsPssParams((ulong)CKM.CKM_SHA224, (ulong)CKG.CKG_MGF1_SHA224, (ulong)saltlen);
                 case "sha256":
-                    return mechanismParamsFactory.CreateCkRsaPkcsPssParams(0x00000250UL, 0x00000002UL, (ulong)saltlen);
+                    return mechanismParamsFactory.CreateCkRsaPkcsPssParams((ulong)CKM.CKM_SHA256, (ulong)CKG.CKG_MGF1_SHA256, (ulong)saltlen);
                 case "sha384":
-                    return mechanismParamsFactory.CreateCkRsaPkcsPssParams(0x00000260UL, 0x00000003UL, (ulong)saltlen);
+                    return mechanismParamsFactory.CreateCkRsaPkcsPssParams((ulong)CKM.CKM_SHA384, (ulong)CKG.CKG_MGF1_SHA384, (ulong)saltlen);
                 case "sha512":
-                    return mechanismParamsFactory.CreateCkRsaPkcsPssParams(0x00000270UL, 0x00000004UL, (ulong)saltlen);
+                    return mechanismParamsFactory.CreateCkRsaPkcsPssParams((ulong)CKM.CKM_SHA512, (ulong)CKG.CKG_MGF1_SHA512, (ulong)saltlen);
                 default:
                     throw new Exception("Hash Algorithm not supported");
             }
