@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Threading;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
-using Net.Pkcs11Interop.HighLevelAPI.MechanismParams;
 
 namespace ViscosityTokenHelper
 {
@@ -549,7 +546,7 @@ namespace ViscosityTokenHelper
             builder.Model = tokenInfo.Model;
             builder.Serial = tokenInfo.SerialNumber;
             builder.Token = tokenInfo.Label;
-            builder.Type = Net.Pkcs11Interop.Common.CKO.CKO_CERTIFICATE;
+            builder.Type = CKO.CKO_CERTIFICATE;
             builder.Id = ckaId;
 
             if (!string.IsNullOrEmpty(objectLabel))
@@ -658,7 +655,7 @@ namespace ViscosityTokenHelper
                 int len = ckaId.Length / 2;
                 for (int i = 0; i < len; i++)
                 {
-                    byte b = Convert.ToByte(ckaId.Substring(i * 2, 2), 16);
+                    Convert.ToByte(ckaId.Substring(i * 2, 2), 16);
                 }
             }
             catch (Exception)

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
@@ -39,11 +37,9 @@ namespace ViscosityTokenHelper
             this.session = session;
             this.CKA_ID = CKA_ID;
             // Only the first attribute of CKA_ID is used. It must be non-empty, or indexing
-            // throws.
-            byte[] v = CKA_ID[0].GetValueAsByteArray();
-            // The id is kept as uppercase hex without dashes, so ids read later are compared in
-            // the same form.
-            this.ckaIdHex = BitConverter.ToString(v).Replace("-", string.Empty);
+            // throws. The id is kept as uppercase hex without dashes, so ids read later are
+            // compared in the same form.
+            this.ckaIdHex = BitConverter.ToString(CKA_ID[0].GetValueAsByteArray()).Replace("-", string.Empty);
             this.certificateObjectLabel = certificateObjectLabel;
             this.pkcs11Id = pkcs11Id;
             this.PasswordCallback = passwordCallback;
@@ -298,9 +294,9 @@ namespace ViscosityTokenHelper
 
                         reason = "Previous PKCS#11 login failed. The password was incorrect.";
                         if (tokenInfo.TokenFlags.UserPinFinalTry)
-                            reason += System.Environment.NewLine + "WARNING: An incorrect password will lock this token!";
+                            reason += Environment.NewLine + "WARNING: An incorrect password will lock this token!";
                         else if (tokenInfo.TokenFlags.UserPinCountLow)
-                            reason += System.Environment.NewLine + "WARNING: You have a limited number of tries left before this token becomes locked.";
+                            reason += Environment.NewLine + "WARNING: You have a limited number of tries left before this token becomes locked.";
                     }
 
                     // A null callback gives a null PIN, which ends the loop as a cancel.
